@@ -36,6 +36,10 @@ public static class RoutingPresets
         return list;
     }
 
+    /// <summary>Удалённый rule_set по стандартному tag'у: geoip-* из sing-geoip, остальные из sing-geosite.</summary>
+    public static JsonObject RemoteRuleSet(string tag) =>
+        RemoteRuleSet(tag, $"{(tag.StartsWith("geoip-") ? GeoipBase : GeositeBase)}/{tag}.srs");
+
     private static JsonObject RemoteRuleSet(string tag, string url)
     {
         return new JsonObject

@@ -45,6 +45,13 @@ public sealed class SingBoxConfigBuilder
             ["route"] = BuildRoute(s)
         };
 
+        // Каждый rule_set, на который ссылаются правила DNS и маршрутов, должен быть объявлен в route.rule_set.
+        var ruleSets = root["route"]!["rule_set"]!.AsArray();
+        var named = root["dns"]!["rules"]!.AsArray().Concat(root["route"]!["rules"]!.AsArray())
+            .Select(r => (string?)r!["rule_set"]).OfType<string>().Distinct().ToList();
+        foreach (var tag in named.Where(t => ruleSets.All(d => (string?)d!["tag"] != t)))
+            ruleSets.Add(RoutingPresets.RemoteRuleSet(tag));
+
         return root;
     }
 
@@ -120,14 +127,15 @@ public sealed class SingBoxConfigBuilder
 
     private JsonArray BuildInbounds(AppSettings s)
     {
-        return new JsonArray
+        var inbounds = new JsonArray
         {
             new JsonObject
             {
                 ["type"] = "mixed",
                 ["tag"] = "mixed-in",
                 ["listen"] = "127.0.0.1",
-                ["listen_port"] = s.HttpInboundPort
+                ["listen_port"] = s.HttpInboundPort,
+                ["set_system_proxy"] = s.Tunnel == TunnelMode.SystemProxy
             },
             new JsonObject
             {
@@ -138,6 +146,16 @@ public sealed class SingBoxConfigBuilder
                 ["udp_timeout"] = "30s"
             }
         };
+        if (s.Tunnel == TunnelMode.Tun)
+            inbounds.Add(new JsonObject
+            {
+                ["type"] = "tun",
+                ["tag"] = "tun-in",
+                ["address"] = new JsonArray { "172.19.0.1/30" },
+                ["auto_route"] = true,
+                ["strict_route"] = true
+            });
+        return inbounds;
     }
 
     private JsonArray BuildOutbounds(ServerProfile active)
@@ -263,7 +281,7 @@ public sealed class SingBoxConfigBuilder
     {
         var rules = new JsonArray();
 
-        rules.Add(new JsonObject { ["action"] = "sniff" });
+        if (s.EnableSniffing) rules.Add(new JsonObject { ["action"] = "sniff" });
         rules.Add(new JsonObject
         {
             ["action"] = "resolve",

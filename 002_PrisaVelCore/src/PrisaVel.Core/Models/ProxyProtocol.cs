@@ -1,0 +1,8 @@
+namespace PrisaVel.Core.Models;
+
+public enum ProxyProtocol
+{
+    Vless,
+    Hysteria2,
+    Trojan
+}

@@ -1,0 +1,7 @@
+namespace PrisaVel.Core.Models;
+
+public enum TunnelMode
+{
+    SystemProxy,
+    Tun
+}
