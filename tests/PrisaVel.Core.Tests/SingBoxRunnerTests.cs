@@ -40,16 +40,14 @@ public class SingBoxRunnerTests
     public async Task BadConfigEndsOnItsOwn()
     {
         var runner = NewRunner(out _);
-        var output = new List<string>();
+        var fatalLine = new TaskCompletionSource();
         var exited = new TaskCompletionSource();
-        runner.Output += line => { lock (output) output.Add(line); };
+        runner.Output += line => { if (line.StartsWith("FATAL")) fatalLine.TrySetResult(); };
         runner.Exited += () => exited.TrySetResult();
 
         runner.Start("{ не json");
 
-        await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.WhenAll(exited.Task, fatalLine.Task).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(runner.IsRunning);
-        runner.Stop();
-        lock (output) Assert.Contains(output, l => l.StartsWith("FATAL"));
     }
 }

@@ -88,8 +88,18 @@ public partial class ShellWindow : Window
         new LogsWindow { Owner = this }.Show();
     }
 
+    private void OnOpenRouting(object sender, RoutedEventArgs e)
+    {
+        new RoutingWindow { Owner = this }.Show();
+    }
+
+    private void OnOpenSettings(object sender, RoutedEventArgs e)
+    {
+        new SettingsWindow { Owner = this }.Show();
+    }
+
     private void OnAddSubscription(object sender, RoutedEventArgs e)
     {
-        new AddSubscriptionDialog { Owner = this }.ShowDialog();
+        new SubscriptionsWindow { Owner = this }.ShowDialog();
     }
 }
