@@ -106,7 +106,7 @@ public class SingBoxConfigBuilderTests
     {
         var settings = new AppSettings { Routing = RoutingMode.AllExceptRussia, CustomRoutingRules = { "geoip:ru->direct", "geosite:youtube" } };
         var ruleSets = Build(Vless, settings)["route"]!["rule_set"]!.AsArray();
-        Assert.Equal(new[] { "geosite-cn", "geoip-ru", "geosite-youtube" }, Tags(ruleSets));
+        Assert.Equal(new[] { "geosite-category-ru", "geoip-ru", "geosite-youtube" }, Tags(ruleSets));
         Assert.Equal("https://cdn.jsdelivr.net/gh/SagerNet/sing-geoip@rule-set/geoip-ru.srs", (string?)ruleSets[1]!["url"]);
         Assert.Equal("https://cdn.jsdelivr.net/gh/SagerNet/sing-geosite@rule-set/geosite-youtube.srs", (string?)ruleSets[2]!["url"]);
 
@@ -124,7 +124,7 @@ public class SingBoxConfigBuilderTests
         Assert.Contains(config["route"]!["rules"]!.AsArray(), r => (string?)r!["rule_set"] == "geosite-geolocation-!cn");
 
         config = Build(Vless, new AppSettings { Routing = RoutingMode.RussiaDirect });
-        Assert.Equal("""{"rule_set":"geosite-cn","server":"local-dns"}""", config["dns"]!["rules"]![1]!.ToJsonString());
+        Assert.Equal("""{"rule_set":"geosite-category-ru","server":"local-dns"}""", config["dns"]!["rules"]![1]!.ToJsonString());
         Assert.Equal("proxy", (string?)config["route"]!["final"]);
     }
 }

@@ -106,11 +106,11 @@ public sealed class SingBoxConfigBuilder
         switch (s.Routing)
         {
             case RoutingMode.AllExceptRussia:
-                rules.Add(new JsonObject { ["rule_set"] = "geosite-cn", ["server"] = "local-dns" });
+                rules.Add(new JsonObject { ["rule_set"] = "geosite-category-ru", ["server"] = "local-dns" });
 
                 break;
             case RoutingMode.RussiaDirect:
-                rules.Add(new JsonObject { ["rule_set"] = "geosite-cn", ["server"] = "local-dns" });
+                rules.Add(new JsonObject { ["rule_set"] = "geosite-category-ru", ["server"] = "local-dns" });
 
                 break;
         }
