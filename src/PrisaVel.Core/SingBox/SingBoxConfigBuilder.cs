@@ -57,8 +57,7 @@ public sealed class SingBoxConfigBuilder
 
     public string BuildJson(ServerProfile active, AppSettings s)
     {
-        var doc = Build(active, s);
-        return doc.ToJsonString(new JsonSerializerOptions
+        return Build(active, s).ToJsonString(new JsonSerializerOptions
         {
             WriteIndented = true,
             TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver()
@@ -87,7 +86,7 @@ public sealed class SingBoxConfigBuilder
         };
 
         var servers = new JsonArray();
-        if (s.Routing == default(RoutingMode))
+        if (s.Routing == RoutingMode.Global)
         {
             servers.Add(proxyDns);
             foreach (var d in directServers) servers.Add(d!.DeepClone());
@@ -309,17 +308,16 @@ public sealed class SingBoxConfigBuilder
             rules.Add(r);
 
         // 3) Роут-пресеты
-        foreach (var r in Routing.RoutingPresets.BuildRules(s.Routing))
+        foreach (var r in RoutingPresets.BuildRules(s.Routing))
             rules.Add(r);
 
-        var route = new JsonObject
+        return new JsonObject
         {
             ["rules"] = rules,
-            ["rule_set"] = Routing.RoutingPresets.BuildRuleSets(s.Routing),
+            ["rule_set"] = RoutingPresets.BuildRuleSets(s.Routing),
             ["final"] = s.Routing == RoutingMode.ProxyByRules ? "direct" : "proxy",
             ["auto_detect_interface"] = true,
             ["default_domain_resolver"] = "local-dns"
         };
-        return route;
     }
 }
