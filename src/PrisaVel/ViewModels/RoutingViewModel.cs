@@ -47,6 +47,6 @@ public partial class RoutingViewModel : ObservableObject
         }
     }
 
-    private static System.Collections.Generic.List<string> SplitLines(string text) =>
+    private static List<string> SplitLines(string text) =>
         text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 }

@@ -38,8 +38,8 @@ public partial class SubscriptionsViewModel : ObservableObject
             MessageBox.Show("URL обязателен");
             return;
         }
-        if (!NewUrl.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase) &&
-            !NewUrl.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+        if (!NewUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
+            !NewUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             MessageBox.Show("URL должен начинаться с http:// или https://");
             return;

@@ -40,26 +40,26 @@ public partial class ShellWindow : Window
 
     private void OnGroupHeaderClick(object sender, MouseButtonEventArgs e)
     {
-        if (e.OriginalSource is System.Windows.Controls.Button) return;
+        if (e.OriginalSource is Button) return;
         if (sender is FrameworkElement fe && fe.DataContext is SubscriptionGroup group)
             _vm.ToggleGroupCommand.Execute(group);
     }
 
-    private void OnGroupRefreshClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnGroupRefreshClick(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag is SubscriptionGroup group)
+        if (sender is Button btn && btn.Tag is SubscriptionGroup group)
             _vm.RefreshSubscriptionCommand.Execute(group);
     }
 
-    private void OnGroupPingClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnGroupPingClick(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag is SubscriptionGroup group)
+        if (sender is Button btn && btn.Tag is SubscriptionGroup group)
             _vm.PingSubscriptionCommand.Execute(group);
     }
 
-    private void OnGroupDeleteClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnGroupDeleteClick(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Button btn && btn.Tag is SubscriptionGroup group)
+        if (sender is Button btn && btn.Tag is SubscriptionGroup group)
             _vm.DeleteSubscriptionCommand.Execute(group);
     }
 
